@@ -63,7 +63,7 @@ namespace Rotator
 		/// it.
 		/// </summary>
 		DISPLAY_MODE	CurrentMode	= DISPLAY_MODE.DMDO_0;
-        public static UIntPtr HKLM;
+        public static UIntPtr HKLM = (UIntPtr)0x80000002; // HKEY_LOCAL_MACHINE
 
 		public SRS()
 		{
