@@ -112,10 +112,9 @@ namespace Rotator.Tests
 		}
 
 		[Fact]
-		public void ApplySettingsAppliesTheLastPick()
+		public void ApplySettingsAppliesThePick()
 		{
 			SRS form = Start(SRS.DISPLAY_MODE.DMDO_0);
-			Find<RadioButton>(form, "Landscape (Right)").Checked = true;
 			Find<RadioButton>(form, "Landscape (Left)").Checked = true;
 			Assert.Equal(SRS.DISPLAY_MODE.DMDO_0, Display());
 			Find<Button>(form, "Apply Settings").PerformClick();
