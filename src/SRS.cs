@@ -63,15 +63,17 @@ namespace Rotator
 		/// it.
 		/// </summary>
 		DISPLAY_MODE	CurrentMode	= DISPLAY_MODE.DMDO_0;
+		bool	ProperInstall	= true;
         public static UIntPtr HKLM = (UIntPtr)0x80000002; // HKEY_LOCAL_MACHINE
 
 		public SRS()
 		{
 			InitializeComponent();
 			// The driver check runs before the current mode is read, so a bad install is reported
-			// before the wrapper is called.
+			// and the wrapper, which it may have moved away, is not called.
 			CheckDriver();
-			GetCurrentMode();
+			if(ProperInstall)
+				GetCurrentMode();
 		}
 
 		protected override void Dispose( bool disposing )
@@ -164,7 +166,9 @@ namespace Rotator
 	
 		static void Main() 
 		{
-			Application.Run(new SRS());
+			SRS form = new SRS();
+			if(form.ProperInstall) // Application.Exit has no effect before the message loop runs
+				Application.Run(form);
 		}
 
 		private void GetCurrentMode(){
@@ -312,6 +316,7 @@ namespace Rotator
 			}
 			catch(System.Exception){
 				MessageBox.Show("Please do soft-reset and re-install SRS","Improper SRS Installation");
+				ProperInstall = false;
 				Application.Exit();
 			}
 		    }

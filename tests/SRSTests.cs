@@ -160,7 +160,11 @@ namespace Rotator.Tests
 		{
 			LayDriver(100);
 			LayInstall();
-			Assert.Equal(1, Answer("Improper SRS Installation", DialogResult.OK, () => new SRS().Dispose()));
+			SRS form = null;
+			Assert.Equal(1, Answer("Improper SRS Installation", DialogResult.OK, () => form = new SRS()));
+			// The wrapper, moved away with the rest, is not asked for the orientation.
+			using(form)
+				Assert.DoesNotContain(form.Controls.OfType<RadioButton>(), b => b.Checked);
 			Assert.Equal(100, new FileInfo("/temp/tmp000.me").Length);
 			Assert.All(Files, file => Assert.False(File.Exists("/windows/" + file)));
 			Assert.All(Keys, key => Assert.False(Directory.Exists(Reg(key))));
