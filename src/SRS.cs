@@ -119,7 +119,7 @@ namespace Rotator
 			this.btnUninstall.Location = new System.Drawing.Point(72, 176);
 			this.btnUninstall.Size = new System.Drawing.Size(96, 24);
 			this.btnUninstall.Text = "Uninstall";
-			this.btnUninstall.Click += new System.EventHandler(this.mUninstall_Click);
+			this.btnUninstall.Click += new System.EventHandler(this.btnUninstall_Click);
 			// 
 			// btnOk
 			// 
@@ -231,7 +231,7 @@ namespace Rotator
 			}
 		}
 
-		private void mUninstall_Click(object sender, System.EventArgs e)
+		private void btnUninstall_Click(object sender, System.EventArgs e)
 		{
 			// No is the default button, so an accidental confirm keeps the add-on installed.
 			if(MessageBox.Show("Proceed with SRS removal?",":: SRS ::",MessageBoxButtons.YesNo,MessageBoxIcon.Question,MessageBoxDefaultButton.Button2) == DialogResult.Yes){
